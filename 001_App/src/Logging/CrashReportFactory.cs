@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using App.Formatting;
+using App.Resources;
+
+namespace App.Logging
+{
+    /// <summary>
+    /// Lets callers record crash reports without injected dependencies.
+    /// </summary>
+    public static class CrashReportFactory
+    {
+        /// <summary>
+        /// Records a crash report for the given application and exception.
+        /// </summary>
+        public static Outcome Create(
+            string appName,
+            Exception exception,
+            string source,
+            string? encryptionKey = null,
+            IReadOnlyDictionary<string, object?>? inputs = null)
+        {
+            // Each call builds its own options, context and buffer, so no state carries over
+            // between calls.
+            ReporterOptions resources = new ReporterOptions
+            {
+                ApplicationName = appName
+            };
+
+            // A whitespace-only key is treated as absent and the report is written without
+            // encryption.
+            if (!string.IsNullOrWhiteSpace(encryptionKey))
+            {
+                resources.Encrypt(encryptionKey);
+            }
+
+            ContextBuilder contextBuilder = new ContextBuilder(resources);
+            contextBuilder.SetTag(StringTable.StringEntry21(), StringTable.StringEntry24());
+
+            CrashReporter report = new CrashReporter(
+                resources,
+                contextBuilder,
+                new RecentLogBuffer(500));
+
+            // Application state is null here, so the report's state is only the context tags.
+            return report.Record(
+                exception,
+                source,
+                inputs,
+                applicationState: null);
+        }
+    }
+}

@@ -1,0 +1,17 @@
+#pragma warning disable
+using System.Runtime.CompilerServices;
+
+namespace App.Logging
+{
+    public interface IBreadcrumbSink
+    {
+        /// <summary>
+        /// Five single-string methods share one shape.
+        /// </summary>
+        void AddCrumb(string message);
+        void AddBreadcrumb(string message);
+        void Mark(string message);
+        void Note(string message);
+        void Trace(string message);
+    }
+}
