@@ -27,13 +27,12 @@ public sealed class FileLogger : IEventLog, IExceptionReporter, IDisposable
         int maximumEntries = 100,
         string? latestLogFileName = null)
     {
-        // Only the prefix is validated here; the file name itself is built from the current time,
-        // so two loggers created within the same timestamp resolution collide and the second gets
-        // no writer.
+        // The file name is the prefix followed by the current time, so two loggers with the same
+        // prefix created within the same timestamp resolution collide and the second gets no writer.
         ArgumentException.ThrowIfNullOrWhiteSpace(fileNamePrefix);
         this.maximumEntries = maximumEntries;
         Directory.CreateDirectory(logsDirectory);
-        var fileName = $"{DateTimeOffset.Now.ToString(StringTable.StringEntry133())}{StringTable.StringEntry134()}";
+        var fileName = $"{fileNamePrefix}{DateTimeOffset.Now.ToString(StringTable.StringEntry133())}{StringTable.StringEntry134()}";
         filePath = Path.Combine(logsDirectory, fileName);
         latestLogFilePath = Path.Combine(logsDirectory, latestLogFileName ?? StringTable.StringEntry165());
         try

@@ -34,8 +34,7 @@ public sealed class LoggerAdapter : IErrorLogger
     /// </summary>
     public void Warn(string message)
     {
-        // Warnings are emitted at Information level, so filters on Warning will not see them.
-        logger.LogInformation(StringTable.StringEntry76(), message);
+        logger.LogWarning(StringTable.StringEntry76(), message);
     }
 
     /// <summary>

@@ -21,9 +21,9 @@ namespace App.Formatting {
         /// <param name="opt">Format option.</param>
         /// <returns>Formatted string representation with sanitized characters.</returns>
         public string Format(LogEntry entry, Severity opt) {
-            // A null or blank SourceContext is replaced by a fixed fallback label inside
+            // A null or blank Category is replaced by a fixed fallback label inside
             // GetShortCategory.
-            var tCategory = GetShortCategory(entry.SourceContext);
+            var tCategory = GetShortCategory(entry.Category);
             var tMessage = SanitizeText(entry.Message);
             string message;
             // Critical chooses a compact layout with a single-letter level code; other values use
@@ -39,12 +39,12 @@ namespace App.Formatting {
                 var scopeParts = new List<string>();
                 
                 // An Id of 0 is treated as no scope and omitted.
-                if (entry.Scope.Id != 0) {
-                    scopeParts.Add($"{StringTable.StringEntry144()}{entry.Scope.Id}");
+                if (entry.EventId.Id != 0) {
+                    scopeParts.Add($"{StringTable.StringEntry144()}{entry.EventId.Id}");
                 }
 
-                if (!string.IsNullOrWhiteSpace(entry.Scope.Name)) {
-                    scopeParts.Add(StringTable.StringEntry145() + FormatValue(entry.Scope.Name));
+                if (!string.IsNullOrWhiteSpace(entry.EventId.Name)) {
+                    scopeParts.Add(StringTable.StringEntry145() + FormatValue(entry.EventId.Name));
                 }
 
                 // Add properties if any exist - sanitized

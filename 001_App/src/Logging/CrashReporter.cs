@@ -136,7 +136,7 @@ namespace App.Logging
                     EventId = entry.EventId.Id,
                     EventName = entry.EventId.Name,
                     entry.Message,
-                    State = ConvertToStringDictionary(entry.State)
+                    State = ConvertToStringDictionary(entry.Properties)
                 })
             };
 
@@ -212,7 +212,7 @@ namespace App.Logging
                 + Guid.NewGuid().ToString(StringTable.StringEntry83())).Substring(0, 31);
             // Only the current ID is read here, not the full session, so the fallback touches as
             // little of the provider as it can.
-            string fingerprint = _traceProvider.CurrentId();
+            string fingerprint = _traceProvider.CurrentId;
             string? filePath = null;
 
             try

@@ -246,7 +246,8 @@ namespace App.Logging {
             services.AddSingleton<TraceContext>();
             services.AddSingleton<ITraceProvider>(sp => sp.GetRequiredService<TraceContext>());
             services.AddSingleton<IPropertySink>(sp => sp.GetRequiredService<TraceContext>());
-            services.AddSingleton<IFailureRecorder, FailureRecorder>();
+            services.AddSingleton<ReporterOptions>();
+            services.AddSingleton<IFailureRecorder, CrashReporter>();
             services.AddSingleton<ScopeContext>();
         }
     }

@@ -1,0 +1,6 @@
+namespace Aai
+{
+    public sealed class AaiRecord
+    {
+    }
+}
