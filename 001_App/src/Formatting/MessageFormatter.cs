@@ -38,7 +38,7 @@ namespace App.Formatting {
             if (opt == Severity.Normal) {
                 var scopeParts = new List<string>();
                 
-                // An Id of 0 is treated as no scope and omitted.
+                // An event Id of 0 is treated as no event and omitted.
                 if (entry.EventId.Id != 0) {
                     scopeParts.Add($"{StringTable.StringEntry144()}{entry.EventId.Id}");
                 }
