@@ -56,7 +56,8 @@ public class TracingTests
         var root = trace.StartRootSpan("root");
         Assert.Null(trace.CurrentSession().ParentSpanId);
 
-        root.Fail(new InvalidOperationException("boom"), new Dictionary<string, object> { ["step"] = 2 });
+        var failure = new InvalidOperationException("boom");
+        root.Fail(failure, new Dictionary<string, object> { ["step"] = 2 });
         var events = trace.CurrentSession().Events.Count;
         root.Close();
         root.Dispose();
@@ -66,7 +67,7 @@ public class TracingTests
         Assert.Null(session.SpanId);
         var failed = session.Events[^1];
         Assert.Equal(2, failed.Properties["step"]);
-        Assert.Contains("boom", (string)failed.Properties["Exception"]!);
+        Assert.Same(failure, failed.Properties["Exception"]);
         Assert.Equal(Environment.ProcessId, failed.ProcessId);
         outer.Dispose();
     }

@@ -106,7 +106,7 @@ public class TraceContext : ITraceProvider, IPropertySink
         public void Fail(Exception exception, IReadOnlyDictionary<string, object>? state = null)
         {
             var properties = state?.ToDictionary(pair => pair.Key, pair => pair.Value) ?? new Dictionary<string, object>();
-            properties["Exception"] = exception.GetType().FullName + ": " + exception.Message;
+            properties["Exception"] = exception;
             End("failed", properties);
         }
 
