@@ -30,7 +30,7 @@ public class EventLogTests
         Assert.Equal(2, kept.Count);
         Assert.EndsWith("three", kept[1]);
         Assert.Contains("three", File.ReadAllText(alpha.GetLogFilePath()));
-        Assert.Contains("bad", File.ReadAllText(beta.GetLogFilePath()));
+        Assert.Contains(StringTable.StringEntry150() + StringTable.StringEntry67() + "bad", File.ReadAllText(beta.GetLogFilePath()));
         Assert.DoesNotContain("three", File.ReadAllText(beta.GetLogFilePath()));
         alpha.Flush();
         Assert.Empty(alpha.GetEntries(10));

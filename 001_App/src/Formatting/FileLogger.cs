@@ -97,7 +97,7 @@ public sealed class FileLogger : IEventLog, IExceptionReporter, IDisposable
     public void Record(string level, string line)
     {
         AppendMemory(line);
-        Append(StringTable.StringEntry148(), line);
+        Append(level, line);
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public sealed class FileLogger : IEventLog, IExceptionReporter, IDisposable
     public void RecordError(string level, string message)
     {
         AppendMemory(StringTable.StringEntry64() + message);
-        Append(StringTable.StringEntry149(), message);
+        Append(StringTable.StringEntry150(), message);
     }
 
     /// <summary>
