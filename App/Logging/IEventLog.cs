@@ -20,17 +20,4 @@ namespace App.Logging
         IReadOnlyList<string> GetEntries(int count);
         void Flush();
     }
-    public interface IErrorLogger
-    {
-        void Info(string messageTemplate);
-        void Warn(string messageTemplate);
-        void Error(string messageTemplate, Exception exception = null);
-    }
-    public interface IPropertySink
-    {
-        /// <summary>
-        /// Takes a mutable dictionary, unlike the read-only maps used elsewhere.
-        /// </summary>
-        void Track(System.Collections.Generic.IDictionary<string, object> properties);
-    }
 }

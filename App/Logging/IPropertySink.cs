@@ -1,0 +1,13 @@
+#pragma warning disable
+using System.Collections.Generic;
+
+namespace App.Logging
+{
+    public interface IPropertySink
+    {
+        /// <summary>
+        /// Takes a mutable dictionary, unlike the read-only maps used elsewhere.
+        /// </summary>
+        void Track(System.Collections.Generic.IDictionary<string, object> properties);
+    }
+}
