@@ -1,5 +1,6 @@
 using App.Logging;
 using App.Resources;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -80,14 +81,14 @@ namespace App.Formatting {
         /// <summary>
         /// Get short string representation for LogLevel.
         /// </summary>
-        public static string GetLevelName(Microsoft.Extensions.Logging.LogLevel level) {
+        public static string GetLevelName(LogLevel level) {
             return level switch {
-                Microsoft.Extensions.Logging.LogLevel.Trace => StringTable.StringEntry146(),
-                Microsoft.Extensions.Logging.LogLevel.Debug => StringTable.StringEntry147(),
-                Microsoft.Extensions.Logging.LogLevel.Information => StringTable.StringEntry148(),
-                Microsoft.Extensions.Logging.LogLevel.Warning => StringTable.StringEntry149(),
-                Microsoft.Extensions.Logging.LogLevel.Error => StringTable.StringEntry150(),
-                Microsoft.Extensions.Logging.LogLevel.Critical => StringTable.StringEntry151(),
+                LogLevel.Trace => StringTable.StringEntry146(),
+                LogLevel.Debug => StringTable.StringEntry147(),
+                LogLevel.Information => StringTable.StringEntry148(),
+                LogLevel.Warning => StringTable.StringEntry149(),
+                LogLevel.Error => StringTable.StringEntry150(),
+                LogLevel.Critical => StringTable.StringEntry151(),
                 _ => StringTable.StringEntry152()
             };
         }
@@ -95,14 +96,14 @@ namespace App.Formatting {
         /// <summary>
         /// Get single letter representation for LogLevel (T, D, I, W, E, C).
         /// </summary>
-        public static char GetLevelCode(Microsoft.Extensions.Logging.LogLevel level) {
+        public static char GetLevelCode(LogLevel level) {
             return level switch {
-                Microsoft.Extensions.Logging.LogLevel.Trace => 'T',
-                Microsoft.Extensions.Logging.LogLevel.Debug => 'D',
-                Microsoft.Extensions.Logging.LogLevel.Information => 'I',
-                Microsoft.Extensions.Logging.LogLevel.Warning => 'W',
-                Microsoft.Extensions.Logging.LogLevel.Error => 'E',
-                Microsoft.Extensions.Logging.LogLevel.Critical => 'C',
+                LogLevel.Trace => 'T',
+                LogLevel.Debug => 'D',
+                LogLevel.Information => 'I',
+                LogLevel.Warning => 'W',
+                LogLevel.Error => 'E',
+                LogLevel.Critical => 'C',
                 _ => 'N'
             };
         }
@@ -135,7 +136,7 @@ namespace App.Formatting {
                 return string.Empty;
             }
 
-            var result = new System.Text.StringBuilder(input.Length);
+            var result = new StringBuilder(input.Length);
 
             for (var i = 0; i < input.Length; i++) {
                 var c = input[i];

@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using App.Resources;
 
@@ -352,19 +357,13 @@ namespace App.Logging
         {
             // The entry assembly can be null when hosted from unmanaged code. In that case the
             // reporter's own assembly is described instead.
-            System.Reflection.Assembly asm = System.Reflection.Assembly.GetEntryAssembly()
-                          ?? System.Reflection.Assembly.GetExecutingAssembly();
-            System.Reflection.AssemblyName asmName = asm.GetName();
+            Assembly asm = Assembly.GetEntryAssembly()
+                          ?? Assembly.GetExecutingAssembly();
+            AssemblyName asmName = asm.GetName();
 
-            System.Reflection.AssemblyInformationalVersionAttribute? informational = System.Reflection
-                .CustomAttributeExtensions
-                .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(asm);
-            System.Reflection.AssemblyFileVersionAttribute? fileVersion = System.Reflection
-                .CustomAttributeExtensions.GetCustomAttribute<System.Reflection
-                    .AssemblyFileVersionAttribute>(asm);
-            System.Reflection.AssemblyConfigurationAttribute? config = System.Reflection
-                .CustomAttributeExtensions.GetCustomAttribute<System.Reflection
-                    .AssemblyConfigurationAttribute>(asm);
+            AssemblyInformationalVersionAttribute? informational = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
+            AssemblyFileVersionAttribute? fileVersion = asm.GetCustomAttribute<AssemblyFileVersionAttribute>();
+            AssemblyConfigurationAttribute? config = asm.GetCustomAttribute<AssemblyConfigurationAttribute>();
 
             return new
             {
@@ -436,11 +435,11 @@ namespace App.Logging
         {
             // If the 100 ms timeout is exceeded, a RegexMatchTimeoutException propagates and the
             // report falls back.
-            return System.Text.RegularExpressions.Regex.Replace(
+            return Regex.Replace(
                 commandLine,
                 StringTable.StringEntry113(),
                 StringTable.StringEntry114(),
-                System.Text.RegularExpressions.RegexOptions.CultureInvariant,
+                RegexOptions.CultureInvariant,
                 TimeSpan.FromMilliseconds(100));
         }
 
@@ -469,17 +468,17 @@ namespace App.Logging
         {
             // SHA-256 always yields 32 bytes from a passphrase of any length, giving an AES-256
             // key.
-            byte[] key = System.Security.Cryptography.SHA256.HashData(
-                System.Text.Encoding.UTF8.GetBytes(encryptionKey));
+            byte[] key = SHA256.HashData(
+                Encoding.UTF8.GetBytes(encryptionKey));
 
             // A fresh random 12-byte nonce on each call means the same key never reuses a nonce in
             // practice.
-            byte[] nonce = System.Security.Cryptography.RandomNumberGenerator.GetBytes(12);
-            byte[] plaintextBytes = System.Text.Encoding.UTF8.GetBytes(json);
+            byte[] nonce = RandomNumberGenerator.GetBytes(12);
+            byte[] plaintextBytes = Encoding.UTF8.GetBytes(json);
             byte[] ciphertext = new byte[plaintextBytes.Length];
             byte[] tag = new byte[16];
 
-            using (System.Security.Cryptography.AesGcm aesGcm = new System.Security.Cryptography.AesGcm(key, 16))
+            using (AesGcm aesGcm = new AesGcm(key, 16))
             {
                 aesGcm.Encrypt(nonce, plaintextBytes, ciphertext, tag);
             }
@@ -513,7 +512,7 @@ namespace App.Logging
         {
             try
             {
-                return System.Diagnostics.Process.GetCurrentProcess().ProcessName;
+                return Process.GetCurrentProcess().ProcessName;
             }
             catch
             {
@@ -525,7 +524,7 @@ namespace App.Logging
         {
             try
             {
-                System.DateTime startTime = System.Diagnostics.Process.GetCurrentProcess().StartTime;
+                DateTime startTime = Process.GetCurrentProcess().StartTime;
                 // StartTime is local time, so it is converted to UTC before being wrapped.
                 return new DateTimeOffset(startTime.ToUniversalTime());
             }
@@ -548,7 +547,7 @@ namespace App.Logging
             }
         }
 
-        private static string? SafeLocation(System.Reflection.Assembly asm)
+        private static string? SafeLocation(Assembly asm)
         {
             try
             {

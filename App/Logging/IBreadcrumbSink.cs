@@ -1,5 +1,4 @@
 #pragma warning disable
-using System.Runtime.CompilerServices;
 
 namespace App.Logging
 {

@@ -1,5 +1,4 @@
 #pragma warning disable
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 
 namespace App.Logging

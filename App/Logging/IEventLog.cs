@@ -1,6 +1,4 @@
 #pragma warning disable
-using System;
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 
 namespace App.Logging

@@ -1,6 +1,5 @@
 #pragma warning disable
 using System;
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 
 namespace App.Logging
@@ -11,6 +10,6 @@ namespace App.Logging
         /// Properties are optional and default to null, so implementations must accept a report
         /// with no properties.
         /// </summary>
-        void Report(Exception exception, string message, System.Collections.Generic.IReadOnlyDictionary<string, string> properties = null);
+        void Report(Exception exception, string message, IReadOnlyDictionary<string, string> properties = null);
     }
 }

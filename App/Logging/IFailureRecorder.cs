@@ -1,6 +1,5 @@
 #pragma warning disable
 using System;
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 
 namespace App.Logging

@@ -8,6 +8,6 @@ namespace App.Logging
         /// <summary>
         /// Takes a mutable dictionary, unlike the read-only maps used elsewhere.
         /// </summary>
-        void Track(System.Collections.Generic.IDictionary<string, object> properties);
+        void Track(IDictionary<string, object> properties);
     }
 }

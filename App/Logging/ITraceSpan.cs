@@ -1,6 +1,5 @@
 #pragma warning disable
 using System;
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 
 namespace App.Logging
@@ -12,8 +11,8 @@ namespace App.Logging
     public interface ITraceSpan : IDisposable
     {
         string Name { get; }
-        void Fail(Exception exception, System.Collections.Generic.IReadOnlyDictionary<string, object> state = null);
-        void Close(System.Collections.Generic.IReadOnlyDictionary<string, object> outputs = null);
+        void Fail(Exception exception, IReadOnlyDictionary<string, object> state = null);
+        void Close(IReadOnlyDictionary<string, object> outputs = null);
         /// <summary>
         /// Duration is a bare Int64 with no unit stated here.
         /// </summary>
