@@ -19,24 +19,24 @@ namespace App.Formatting {
         /// Format a log entry for console output using the specified option.
         /// </summary>
         /// <param name="entry">Log entry to format.</param>
-        /// <param name="opt">Format option.</param>
+        /// <param name="severity">Format option.</param>
         /// <returns>Formatted string representation with sanitized characters.</returns>
-        public string Format(LogEntry entry, Severity opt) {
+        public string Format(LogEntry entry, Severity severity) {
             // A null or blank Category is replaced by a fixed fallback label inside
             // GetShortCategory.
-            var tCategory = GetShortCategory(entry.Category);
-            var tMessage = SanitizeText(entry.Message);
+            var shortCategory = GetShortCategory(entry.Category);
+            var sanitizedMessage = SanitizeText(entry.Message);
             string message;
             // Critical chooses a compact layout with a single-letter level code; other values use
             // the full level name.
-            if (opt == Severity.Critical) {
-                message = $"{StringTable.StringEntry66()}{entry.Timestamp.ToString(StringTable.StringEntry140())}{StringTable.StringEntry67()}{GetLevelCode(entry.Level)}{StringTable.StringEntry77()}{tCategory}{StringTable.StringEntry141()}{tMessage}";
+            if (severity == Severity.Critical) {
+                message = $"{StringTable.StringEntry66()}{entry.Timestamp.ToString(StringTable.StringEntry140())}{StringTable.StringEntry67()}{GetLevelCode(entry.Level)}{StringTable.StringEntry77()}{shortCategory}{StringTable.StringEntry141()}{sanitizedMessage}";
             } else {
-                message = $"{StringTable.StringEntry66()}{entry.Timestamp.ToString(StringTable.StringEntry142())}{StringTable.StringEntry143()}{GetLevelName(entry.Level)}{StringTable.StringEntry143()}{tCategory}{StringTable.StringEntry67()}{tMessage}";
+                message = $"{StringTable.StringEntry66()}{entry.Timestamp.ToString(StringTable.StringEntry142())}{StringTable.StringEntry143()}{GetLevelName(entry.Level)}{StringTable.StringEntry143()}{shortCategory}{StringTable.StringEntry67()}{sanitizedMessage}";
             }
 
             // Add scope information for detailed format - also sanitized
-            if (opt == Severity.Normal) {
+            if (severity == Severity.Normal) {
                 var scopeParts = new List<string>();
                 
                 // An event Id of 0 is treated as no event and omitted.
@@ -189,12 +189,12 @@ namespace App.Formatting {
         /// Format property for display, quoting values with whitespace or '='.
         /// </summary>
         private static string FormatValue(string s) {
-            var tClean = EscapeMessage(s);
+            var escaped = EscapeMessage(s);
             // The value is quoted when it has whitespace or '=', since otherwise it could not be
             // told apart from the key=value separators.
-            return tClean.Any(char.IsWhiteSpace) || tClean.Contains('=')
-                ? StringTable.StringEntry160() + tClean.Replace(StringTable.StringEntry161(), StringTable.StringEntry162()).Replace(StringTable.StringEntry160(), StringTable.StringEntry163()) + StringTable.StringEntry160()
-                : tClean;
+            return escaped.Any(char.IsWhiteSpace) || escaped.Contains('=')
+                ? StringTable.StringEntry160() + escaped.Replace(StringTable.StringEntry161(), StringTable.StringEntry162()).Replace(StringTable.StringEntry160(), StringTable.StringEntry163()) + StringTable.StringEntry160()
+                : escaped;
         }
     }
 }

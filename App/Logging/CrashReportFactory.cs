@@ -22,7 +22,7 @@ namespace App.Logging
         {
             // Each call builds its own options, context and buffer, so no state carries over
             // between calls.
-            ReporterOptions resources = new ReporterOptions
+            ReporterOptions options = new ReporterOptions
             {
                 ApplicationName = appName
             };
@@ -31,19 +31,19 @@ namespace App.Logging
             // encryption.
             if (!string.IsNullOrWhiteSpace(encryptionKey))
             {
-                resources.Encrypt(encryptionKey);
+                options.Encrypt(encryptionKey);
             }
 
-            ContextBuilder contextBuilder = new ContextBuilder(resources);
+            ContextBuilder contextBuilder = new ContextBuilder(options);
             contextBuilder.SetTag(StringTable.StringEntry21(), StringTable.StringEntry24());
 
-            CrashReporter report = new CrashReporter(
-                resources,
+            CrashReporter reporter = new CrashReporter(
+                options,
                 contextBuilder,
                 new RecentLogBuffer(500));
 
             // Application state is null here, so the report's state is only the context tags.
-            return report.Record(
+            return reporter.Record(
                 exception,
                 source,
                 inputs,

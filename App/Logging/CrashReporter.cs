@@ -121,17 +121,17 @@ namespace App.Logging
                     ProcessorCount = Environment.ProcessorCount
                 },
                 Assembly = CaptureAssembly(),
-                Events = session.Events.Select(frame => new
+                Events = session.Events.Select(sessionEvent => new
                 {
-                    frame.SequenceId,
-                    frame.Timestamp,
-                    frame.Source,
-                    frame.ConsoleStartLocation,
-                    frame.ConsoleEndLocation,
-                    frame.ConsoleSize,
-                    frame.ProcessId,
-                    frame.UserName,
-                    Properties = ConvertToStringDictionary(frame.Properties)
+                    sessionEvent.SequenceId,
+                    sessionEvent.Timestamp,
+                    sessionEvent.Source,
+                    sessionEvent.ConsoleStartLocation,
+                    sessionEvent.ConsoleEndLocation,
+                    sessionEvent.ConsoleSize,
+                    sessionEvent.ProcessId,
+                    sessionEvent.UserName,
+                    Properties = ConvertToStringDictionary(sessionEvent.Properties)
                 }),
                 RecentLogs = _eventBatch.Take(100).Select(entry => new
                 {
@@ -162,27 +162,27 @@ namespace App.Logging
             string? filePath = null;
             try
             {
-                string pathOfCrashdump = _options.Path;
-                if (string.IsNullOrWhiteSpace(pathOfCrashdump))
+                string reportDirectory = _options.Path;
+                if (string.IsNullOrWhiteSpace(reportDirectory))
                 {
-                    pathOfCrashdump = Path.Combine(GetStorageDirectory(_options.ApplicationName), StringTable.StringEntry85());
+                    reportDirectory = Path.Combine(GetStorageDirectory(_options.ApplicationName), StringTable.StringEntry85());
                 }
 
-                Directory.CreateDirectory(pathOfCrashdump);
+                Directory.CreateDirectory(reportDirectory);
                 // Any non-empty key selects both the encrypted file extension and encrypted
                 // content.
-                bool isCorrectFormat = !string.IsNullOrEmpty(_options.EncryptionKey);
+                bool isEncrypted = !string.IsNullOrEmpty(_options.EncryptionKey);
                 filePath = Path.Combine(
-                    pathOfCrashdump,
-                    reportId + StringTable.StringEntry86() + (isCorrectFormat ? StringTable.StringEntry88() : StringTable.StringEntry87()));
+                    reportDirectory,
+                    reportId + StringTable.StringEntry86() + (isEncrypted ? StringTable.StringEntry88() : StringTable.StringEntry87()));
 
                 string json = JsonSerializer.Serialize(report, _jsonOptions);
-                File.WriteAllText(filePath, (isCorrectFormat ? EncryptFormat(json, _options.EncryptionKey!) : json));
+                File.WriteAllText(filePath, (isEncrypted ? Encrypt(json, _options.EncryptionKey!) : json));
 
                 // The index is written only after the report succeeds and is overwritten each
                 // time, so it always names the latest report. If this write fails, the outcome is
                 // a failure even though the report file exists.
-                string indexPath = Path.Combine(pathOfCrashdump, StringTable.StringEntry89());
+                string indexPath = Path.Combine(reportDirectory, StringTable.StringEntry89());
                 File.WriteAllText(indexPath, filePath);
 
                 return new Outcome(
@@ -217,7 +217,7 @@ namespace App.Logging
                 + Guid.NewGuid().ToString(StringTable.StringEntry83())).Substring(0, 31);
             // Only the current ID is read here, not the full session, so the fallback touches as
             // little of the provider as it can.
-            string fingerprint = _traceProvider.CurrentId;
+            string traceId = _traceProvider.CurrentId;
             string? filePath = null;
 
             try
@@ -232,13 +232,13 @@ namespace App.Logging
 
                 Directory.CreateDirectory(path);
 
-                bool isCorrectFormat = !string.IsNullOrEmpty(_options.EncryptionKey);
+                bool isEncrypted = !string.IsNullOrEmpty(_options.EncryptionKey);
 
                 filePath = Path.Combine(
                     path,
-                    reportId + StringTable.StringEntry90() + (isCorrectFormat ? StringTable.StringEntry88() : StringTable.StringEntry91()));
+                    reportId + StringTable.StringEntry90() + (isEncrypted ? StringTable.StringEntry88() : StringTable.StringEntry91()));
                 string message = StringTable.StringEntry92() + reportId
-                                 + StringTable.StringEntry93() + fingerprint
+                                 + StringTable.StringEntry93() + traceId
                                  + StringTable.StringEntry94() + source
                                  + StringTable.StringEntry95()
                                  + StringTable.StringEntry96() + DateTimeOffset.UtcNow.ToString(StringTable.StringEntry97())
@@ -253,12 +253,12 @@ namespace App.Logging
                                  + StringTable.StringEntry63() + SerializeValue(logFailure.Message);
                 File.WriteAllText(
                     filePath,
-                    (isCorrectFormat ? EncryptFormat(message, _options.EncryptionKey!) : message));
+                    (isEncrypted ? Encrypt(message, _options.EncryptionKey!) : message));
                 // A success that still carries a persistence error marks the report as the reduced
                 // fallback form.
                 return new Outcome(
                     reportId,
-                    fingerprint,
+                    traceId,
                     filePath,
                     true,
                     StringTable.StringEntry102());
@@ -269,7 +269,7 @@ namespace App.Logging
                 // write failure are summarised in the error text.
                 return new Outcome(
                     reportId,
-                    fingerprint,
+                    traceId,
                     FilePath: filePath,
                     IsSucceeded: false,
                     PersistenceError: StringTable.StringEntry103() + logFailure.GetType().Name
@@ -464,7 +464,7 @@ namespace App.Logging
             }
         }
 
-        private static string EncryptFormat(string json, string encryptionKey)
+        private static string Encrypt(string plaintext, string encryptionKey)
         {
             // SHA-256 always yields 32 bytes from a passphrase of any length, giving an AES-256
             // key.
@@ -474,7 +474,7 @@ namespace App.Logging
             // A fresh random 12-byte nonce on each call means the same key never reuses a nonce in
             // practice.
             byte[] nonce = RandomNumberGenerator.GetBytes(12);
-            byte[] plaintextBytes = Encoding.UTF8.GetBytes(json);
+            byte[] plaintextBytes = Encoding.UTF8.GetBytes(plaintext);
             byte[] ciphertext = new byte[plaintextBytes.Length];
             byte[] tag = new byte[16];
 

@@ -20,10 +20,10 @@ namespace App.Logging {
         public static IServiceCollection AddLoggingServices(this IServiceCollection services, Action<LoggingOptions>? configure = null) {
             // Options are built once here and captured by the factories below, so later changes to
             // the container cannot alter them; every consumer sees this same instance.
-            var tOptions = CreateOptions(configure);
+            var options = CreateOptions(configure);
             
             // Register core services
-            services.AddSingleton(tOptions);
+            services.AddSingleton(options);
             services.AddSingleton<IMessageFormatter, MessageFormatter>();
             // The buffer keeps at most 500 recent entries. CreateLogger casts it to IEventHandler,
             // so any replacement registered for IEventBatch must also implement that interface.
@@ -39,11 +39,11 @@ namespace App.Logging {
             services.AddSingleton<IBreadcrumbSink, BreadcrumbSink>();
             
             // Register main logger
-            services.AddSingleton<IEventHandler>(sp => CreateLogger(sp, tOptions));
+            services.AddSingleton<IEventHandler>(sp => CreateLogger(sp, options));
             
             // This runs last so that Replace overwrites any earlier ILogger<> registration;
             // nothing happens unless ReplaceMicrosoftLogger is set.
-            ConfigureILoggerReplacement(services, tOptions);
+            ConfigureILoggerReplacement(services, options);
             
             return services;
         }
@@ -60,15 +60,15 @@ namespace App.Logging {
             
             // Options are created only after ClearProviders, and SetMinimumLevel reads them at
             // once, so the configure action must set MinimumLevel before returning.
-            var tOptions = CreateOptions(configure);
+            var options = CreateOptions(configure);
             
             // Configure minimum level from options
-            builder.SetMinimumLevel(tOptions.MinimumLevel);
+            builder.SetMinimumLevel(options.MinimumLevel);
             
             // These registrations repeat those in AddLoggingServices; calling both methods on one
             // container adds each singleton twice, and resolving a single service then returns the
             // last one added.
-            builder.Services.AddSingleton(tOptions);
+            builder.Services.AddSingleton(options);
             builder.Services.AddSingleton<IMessageFormatter, MessageFormatter>();
             builder.Services.AddSingleton<IEventBatch>(_ => new RecentLogBuffer(500));
             
@@ -81,9 +81,9 @@ namespace App.Logging {
             builder.Services.AddSingleton<IBreadcrumbSink, BreadcrumbSink>();
             
             // Register main logger
-            builder.Services.AddSingleton<IEventHandler>(sp => CreateLogger(sp, tOptions));
+            builder.Services.AddSingleton<IEventHandler>(sp => CreateLogger(sp, options));
             
-            ConfigureILoggerReplacement(builder.Services, tOptions);
+            ConfigureILoggerReplacement(builder.Services, options);
             
             // Register the logger provider for cross-library logging
             builder.Services.AddSingleton<ILoggerProvider>(sp => {
