@@ -123,9 +123,7 @@ public sealed class FileLogger : IEventLog, IExceptionReporter, IDisposable
     /// </summary>
     public void Report(Exception exception, string message, IReadOnlyDictionary<string, string>? properties = null)
     {
-        var level = StringTable.StringEntry150();
-        var sanitized = $"{message}{StringTable.StringEntry63()}{exception}";
-        Append(level, sanitized);
+        Append(StringTable.StringEntry150(), $"{message}{StringTable.StringEntry63()}{exception}");
     }
 
     /// <inheritdoc />

@@ -177,7 +177,7 @@ namespace App.Logging
                     reportId + StringTable.StringEntry86() + (isEncrypted ? StringTable.StringEntry88() : StringTable.StringEntry87()));
 
                 string json = JsonSerializer.Serialize(report, _jsonOptions);
-                File.WriteAllText(filePath, (isEncrypted ? Encrypt(json, _options.EncryptionKey!) : json));
+                File.WriteAllText(filePath, isEncrypted ? Encrypt(json, _options.EncryptionKey!) : json);
 
                 // The index is written only after the report succeeds and is overwritten each
                 // time, so it always names the latest report. If this write fails, the outcome is
@@ -253,7 +253,7 @@ namespace App.Logging
                                  + StringTable.StringEntry63() + SerializeValue(logFailure.Message);
                 File.WriteAllText(
                     filePath,
-                    (isEncrypted ? Encrypt(message, _options.EncryptionKey!) : message));
+                    isEncrypted ? Encrypt(message, _options.EncryptionKey!) : message);
                 // A success that still carries a persistence error marks the report as the reduced
                 // fallback form.
                 return new Outcome(
@@ -483,25 +483,21 @@ namespace App.Logging
                 aesGcm.Encrypt(nonce, plaintextBytes, ciphertext, tag);
             }
 
-            string format = StringTable.StringEntry117();
             // Layout is nonce (12) + tag (16) + ciphertext, and a reader must split it in that
             // order. A 100-byte UTF-8 payload gives 128 bytes, which becomes 172 Base64 characters
             // after the prefix.
             Span<byte> combined = new Span<byte>(new byte[nonce.Length + tag.Length + ciphertext.Length]);
             int offset = 0;
 
-            ReadOnlySpan<byte> nonceSpan = nonce;
-            nonceSpan.CopyTo(combined.Slice(offset, nonceSpan.Length));
-            offset += nonceSpan.Length;
+            nonce.CopyTo(combined.Slice(offset, nonce.Length));
+            offset += nonce.Length;
 
-            ReadOnlySpan<byte> tagSpan = tag;
-            tagSpan.CopyTo(combined.Slice(offset, tagSpan.Length));
-            offset += tagSpan.Length;
+            tag.CopyTo(combined.Slice(offset, tag.Length));
+            offset += tag.Length;
 
-            ReadOnlySpan<byte> ciphertextSpan = ciphertext;
-            ciphertextSpan.CopyTo(combined.Slice(offset, ciphertextSpan.Length));
+            ciphertext.CopyTo(combined.Slice(offset, ciphertext.Length));
 
-            return format + Convert.ToBase64String(combined);
+            return StringTable.StringEntry117() + Convert.ToBase64String(combined);
         }
 
         /// <summary>
@@ -538,8 +534,7 @@ namespace App.Logging
         {
             try
             {
-                ApartmentState state = Thread.CurrentThread.GetApartmentState();
-                return state.ToString();
+                return Thread.CurrentThread.GetApartmentState().ToString();
             }
             catch
             {

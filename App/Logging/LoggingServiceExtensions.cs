@@ -25,8 +25,7 @@ namespace App.Logging {
             // Register core services
             services.AddSingleton(options);
             services.AddSingleton<IMessageFormatter, MessageFormatter>();
-            // The buffer keeps at most 500 recent entries. CreateLogger casts it to IEventHandler,
-            // so any replacement registered for IEventBatch must also implement that interface.
+            // The buffer keeps at most 500 recent entries.
             services.AddSingleton<IEventBatch>(_ => new RecentLogBuffer(500));
             
             // Register integration services
@@ -217,7 +216,7 @@ namespace App.Logging {
             if (opts.EnableMemoryBuffer) {
                 // The same IEventBatch singleton is used, so entries written through the logger
                 // appear in the buffer that other services read.
-                handlers.Add((IEventHandler)serviceProvider.GetRequiredService<IEventBatch>());
+                handlers.Add(serviceProvider.GetRequiredService<IEventBatch>());
             }
 
             return new CompositeEventHandler(handlers);
